@@ -259,6 +259,20 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
+    /// Walks up the visual tree from <paramref name="source"/> to the first element of type
+    /// <typeparamref name="T"/>, or null when there is none.
+    /// </summary>
+    private static T? FindAncestor<T>(DependencyObject? source) where T : DependencyObject
+    {
+        while (source is not null and not T)
+        {
+            source = VisualTreeHelper.GetParent(source);
+        }
+
+        return source as T;
+    }
+
+    /// <summary>
     /// Settles unsaved editor changes before the app closes, via
     /// <see cref="MainViewModel.ConfirmDiscardOrSave"/> - the same prompt the backups and
     /// export flows use, so closing mid-edit with unsaved work cannot silently drop it. Setting
