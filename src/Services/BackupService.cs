@@ -111,6 +111,9 @@ public sealed class BackupService
         if (!File.Exists(backup.FilePath))
             throw new FileNotFoundException("The backup file no longer exists.", backup.FilePath);
 
+        // Read before the current file is backed up: that rotation moves the ".old" backup aside,
+        // so restoring the most recent one would otherwise copy back the current file.
+        byte[] content = File.ReadAllBytes(backup.FilePath);
         Directory.CreateDirectory(actionsFolder);
         // The target is always the original file name inside actionsFolder, whatever folder the
         // file first came from.
@@ -128,7 +131,7 @@ public sealed class BackupService
             _log.Info($"Target '{targetPath}' does not exist; the restore will recreate it.");
         }
 
-        File.Copy(backup.FilePath, targetPath, overwrite: true);
+        File.WriteAllBytes(targetPath, content);
         _log.Info($"Restored '{backup.BackupFileName}' to '{targetPath}'.");
         return targetPath;
     }
