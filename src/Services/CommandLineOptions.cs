@@ -56,8 +56,8 @@ public sealed class CommandLineOptions
             // same switch.
             string name = token.TrimStart('-', '/');
             string? inline = null;
-            // Only the first ':' or '=' splits: "--import=C:\a.RCTMenu" gives name "import" and
-            // value "C:\a.RCTMenu". Other switches ignore an inline value.
+            // Only the first ':' or '=' splits: "--import=C:\a.SYRIVIOMenu" gives name "import" and
+            // value "C:\a.SYRIVIOMenu". Other switches ignore an inline value.
             int separator = name.IndexOfAny(new[] { ':', '=' });
             if (separator >= 0)
             {
@@ -115,7 +115,7 @@ public sealed class CommandLineOptions
     public static IReadOnlyList<(string Switch, string Description)> HelpEntries { get; } =
         new (string, string)[]
         {
-            ("--import <package.RCTMenu>",
+            ($"--import <package{ExportService.PackageExtension}>",
                 "Deploy a package. Every folder listed in the package's manifest is updated, " +
                 "overwriting the XML files the package contains. Existing files are backed up first."),
             ("--force",
@@ -133,11 +133,11 @@ public sealed class CommandLineOptions
         new (string, string)[]
         {
             ("ConsoleMenu.exe", "Open the editor normally."),
-            ("ConsoleMenu.exe --import \"C:\\ProgramData\\Fabrikam\\Console Menu\\Export\\ConsoleMenu.RCTMenu\"",
+            ($"ConsoleMenu.exe --import \"C:\\ProgramData\\Fabrikam\\Console Menu\\Export\\ConsoleMenu{ExportService.PackageExtension}\"",
                 "Deploy a package, replacing only the files it contains."),
-            ("ConsoleMenu.exe --import ConsoleMenu.RCTMenu --force",
+            ($"ConsoleMenu.exe --import ConsoleMenu{ExportService.PackageExtension} --force",
                 "Deploy a package after clearing the target folders, backing up everything removed."),
-            ("ConsoleMenu.exe --import ConsoleMenu.RCTMenu --verbose",
+            ($"ConsoleMenu.exe --import ConsoleMenu{ExportService.PackageExtension} --verbose",
                 "Deploy a package and record full debug detail in the log."),
         };
 

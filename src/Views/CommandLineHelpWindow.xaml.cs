@@ -16,7 +16,7 @@ public partial class CommandLineHelpWindow : Window
 
         // Keeps the window within the screen's work area, using 40 as the margin argument.
         WindowSizing.FitToWorkArea(this, 40d);
-        UsageText.Text = StartupContext.ExecutableName + " [--import <package.RCTMenu>] [--force] [--verbose] [--help]";
+        UsageText.Text = StartupContext.ExecutableName + $" [--import <package{ExportService.PackageExtension}>] [--force] [--verbose] [--help]";
 
         // Projected to anonymous objects holding only the properties the XAML templates bind to.
         SwitchList.ItemsSource  = CommandLineOptions.HelpEntries

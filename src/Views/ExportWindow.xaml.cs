@@ -59,7 +59,7 @@ public partial class ExportWindow : Window
 
         // The existence check uses the raw trimmed name; characters invalid in a file name are not
         // rejected here and surface as an exception from Export.
-        string existingPackage = Path.Combine(_export.ExportDirectory, packageName + ".RCTMenu");
+        string existingPackage = Path.Combine(_export.ExportDirectory, packageName + ExportService.PackageExtension);
         // A package that exists but whose manifest cannot be read hides the hint, so no version is
         // claimed. Example: version 3 on disk shows that exporting produces 4.
         ExportManifest? existing = File.Exists(existingPackage) ? _export.TryReadManifest(existingPackage) : null;

@@ -1,3 +1,4 @@
+using System.Text.RegularExpressions;
 using ConsoleMenu.Services;
 
 namespace ConsoleMenu.Tests;
@@ -74,6 +75,10 @@ public class CommandLineOptionsTests
         {
             Assert.Contains(command, help);
         }
+
+        // Packages are named with the extension that Export writes.
+        Assert.Contains($"--import <package{ExportService.PackageExtension}>", help);
+        Assert.All(Regex.Matches(help, @"\.\w*Menu\b"), m => Assert.Equal(ExportService.PackageExtension, m.Value));
 
         // Switch descriptions are wrapped to stay within 80 columns.
         Assert.DoesNotContain(help.Split(Environment.NewLine).TakeWhile(l => l != "Examples"), l => l.Length > 80);
