@@ -70,8 +70,7 @@ public partial class App : System.Windows.Application
                 System.Windows.MessageBoxButton.OK,
                 System.Windows.MessageBoxImage.Warning);
 
-            FolderPromptWindow prompt = new FolderPromptWindow(
-                "C:\\Program Files (x86)\\Microsoft Configuration Manager\\AdminConsole\\XmlStorage\\Extensions\\Actions\\ed9dee86-eadd-4ac8-82a1-7234a4646e62");
+            FolderPromptWindow prompt = new FolderPromptWindow(PathResolver.DefaultDevicesFolder);
             bool? accepted = prompt.ShowDialog();
             if (accepted != true)
             {

@@ -19,7 +19,7 @@ public partial class HelpWindow : Window
         _log = log;
         WindowSizing.FitToWorkArea(this, 40d);
         PrefixList.ItemsSource = SubstitutionCommandCatalog.Prefixes;
-        SourceLink.NavigateUri = new Uri("https://console-commands.example/extension-commands.html");
+        SourceLink.NavigateUri = new Uri(SubstitutionCommandCatalog.SourceUrl);
         ApplyFilter(string.Empty);
     }
 

@@ -177,7 +177,7 @@ public partial class MainWindow : Window
     private void SubmitIdea_Click(object sender, RoutedEventArgs e)
     {
         Analytics.TrackEvent("Console Menu Editor", "Submitted Idea");
-        UrlLauncher.Open("https://ideas.vendor.example/", "the ideas portal", _log, this);
+        UrlLauncher.Open(SupportLinks.IdeasPortal, "the ideas portal", _log, this);
     }
 
     private void ToolIds_Click(object sender, RoutedEventArgs e)

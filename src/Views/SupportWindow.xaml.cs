@@ -33,13 +33,13 @@ public partial class SupportWindow : Window
     private void SupportTicket_Click(object sender, RoutedEventArgs e)
     {
         Analytics.TrackEvent("Console Menu Editor", "Opened Support Ticket Form");
-        UrlLauncher.Open("https://www.vendor.example/support-ticket-form/", "the support ticket form", _log, this);
+        UrlLauncher.Open(SupportLinks.SupportTicketForm, "the support ticket form", _log, this);
     }
 
     private void SubmitIdea_Click(object sender, RoutedEventArgs e)
     {
         Analytics.TrackEvent("Console Menu Editor", "Submitted Idea");
-        UrlLauncher.Open("https://ideas.vendor.example/", "the ideas portal", _log, this);
+        UrlLauncher.Open(SupportLinks.IdeasPortal, "the ideas portal", _log, this);
     }
 
     private void OpenLogFolder_Click(object sender, RoutedEventArgs e)
