@@ -12,8 +12,8 @@ namespace ConsoleMenu.ViewModels;
 
 /// <summary>
 /// State and commands behind the main window: the loaded action files, the selected node, the
-/// editing commands, and saving with the unsaved-changes prompt. Dialogs are asked for through the Request callbacks,
-/// which the window assigns.
+/// editing commands, and saving with the unsaved-changes prompt. Dialogs are asked for through the
+/// Request callbacks, which the window assigns.
 /// </summary>
 public sealed class MainViewModel : INotifyPropertyChanged
 {
