@@ -312,15 +312,18 @@ public sealed class MainViewModel : INotifyPropertyChanged
     }
 
     /// <summary>
-    /// Swaps a top-level node with its neighbour. Their order is the ConsoleMenuOrder attribute
-    /// that LoadFolder sorts by, so both files become dirty.
+    /// Swaps a top-level node with its neighbour. The order is the ConsoleMenuOrder attribute that
+    /// LoadFolder sorts by, and files without it sort last, so every file takes its place and
+    /// becomes dirty.
     /// </summary>
     private void Move(ActionNode node, int offset)
     {
         int index = RootNodes.IndexOf(node);
         RootNodes.Move(index, index + offset);
-        RootNodes[index].SortOrder = index;
-        RootNodes[index + offset].SortOrder = index + offset;
+        for (int i = 0; i < RootNodes.Count; i++)
+        {
+            RootNodes[i].SortOrder = i;
+        }
     }
 
     private void BackupSelected(ActionNode node)
