@@ -52,10 +52,11 @@ public partial class BackupsWindow : Window
     {
         IReadOnlyList<BackupEntry> backups = _backup.GetBackups();
 
-        // The list is copied so the view owns its own collection; grouping by OriginalFileName
-        // makes each file's backups appear together under one header.
+        // The list is copied so the view owns its own collection; grouping by OriginalFileName,
+        // ignoring case as the count below does, makes each file's backups appear under one header.
         ListCollectionView view = new(backups.ToList());
-        view.GroupDescriptions.Add(new PropertyGroupDescription(nameof(BackupEntry.OriginalFileName)));
+        view.GroupDescriptions.Add(new PropertyGroupDescription(nameof(BackupEntry.OriginalFileName), null,
+            StringComparison.OrdinalIgnoreCase));
 
         BackupList.ItemsSource = view;
 

@@ -88,8 +88,9 @@ public partial class ExportWindow : Window
         if (dialog.ShowDialog() != WpfFolderBrowserResult.OK) { return; }
 
         // Removes a trailing separator so "C:\Deploy\" and "C:\Deploy" are treated as the same
-        // folder in the duplicate check.
-        string folder = dialog.SelectedPath.TrimEnd(Path.DirectorySeparatorChar);
+        // folder in the duplicate check; a drive root keeps its own, or "C:" would mean that
+        // drive's current folder.
+        string folder = Path.TrimEndingDirectorySeparator(dialog.SelectedPath);
 
         // Compared case-insensitively, as Windows paths are.
         if (_targets.Contains(folder, StringComparer.OrdinalIgnoreCase))

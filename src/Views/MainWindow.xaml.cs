@@ -202,6 +202,14 @@ public partial class MainWindow : Window
     /// </summary>
     private void ShowBackups(bool restoreMode)
     {
+        // Unsaved editor changes are settled before the window opens, since either mode can restore:
+        // saving the old editor state after a restore would write over the restored files.
+        if (!_viewModel.ConfirmDiscardOrSave())
+        {
+            _log.Info("Backups window not opened: user cancelled at the unsaved changes prompt.");
+            return;
+        }
+
         _log.Info(restoreMode ? "Opened the backups window to restore." : "Opened the backups window.");
         Analytics.TrackEvent("Console Menu Editor", restoreMode ? "Opened Restore Backup Window" : "Opened Backups Window");
 
@@ -218,16 +226,8 @@ public partial class MainWindow : Window
             return;
         }
 
-        // The tree now holds restored content. Settle unsaved editor changes before
-        // discarding whatever is on screen, since Load() rebuilds everything.
-        if (!_viewModel.ConfirmDiscardOrSave())
-        {
-            _log.Info("Tree not reloaded after restore: user cancelled at the unsaved changes prompt.");
-            return;
-        }
-
         _log.Info("Reloading actions after restore.");
-        // Load rebuilds the tree from disk, so it must come after the unsaved-changes prompt.
+        // The files on disk now hold restored content; nothing was unsaved, so no edits are lost.
         _viewModel.Load();
         // The running console may still hold the old actions, so the user is told after a restore.
         _viewModel.NotifyIfConsoleRunning();
