@@ -15,6 +15,6 @@ public sealed class ToolIdEntry
     /// </summary>
     public required string Path { get; init; }
 
-    /// <summary>JSON of the item's Tool Metadata.</summary>
-    public required string RawJson { get; init; }
+    /// <summary>The decoded Description's JSON, indented for display.</summary>
+    public required string DecodedDescriptionJson { get; init; }
 }

@@ -59,7 +59,7 @@ namespace ConsoleMenu.Views
                         MenuType = node.MenuType,
                         ToolMetadata = node.ToolMetadata,
                         Path = parentPath,
-                        RawJson = node.DecodedDescriptionJson
+                        DecodedDescriptionJson = node.DecodedDescriptionJson
                     });
                 }
 
