@@ -9,6 +9,11 @@ using ConsoleMenu.Services;
 
 namespace ConsoleMenu.Views;
 
+/// <summary>
+/// Dialog that lists backups grouped by original file name and restores one into the actions
+/// folder. RestorePerformed tells the owner, after closing, that a file on disk may have
+/// changed and should be reloaded.
+/// </summary>
 public partial class BackupsWindow : Window
 {
     private readonly BackupService             _backup;
@@ -17,11 +22,6 @@ public partial class BackupsWindow : Window
 
     public bool RestorePerformed { get; private set; }
 
-    /// <summary>
-    /// Dialog that lists backups grouped by original file name and restores one into the actions
-    /// folder. RestorePerformed tells the owner, after closing, that a file on disk may have
-    /// changed and should be reloaded.
-    /// </summary>
     public BackupsWindow(BackupService backup, LoggingService log, string actionsFolder, bool restoreMode)
     {
         InitializeComponent();

@@ -8,6 +8,10 @@ using ConsoleMenu.Services;
 
 namespace ConsoleMenu.Views;
 
+/// <summary>
+/// Dialog that asks for a name and target folder for a copy of an entry. It only collects
+/// DisplayName and FolderPathSegments; the caller does the cloning when DialogResult is true.
+/// </summary>
 public partial class CloneNodeWindow : Window
 {
     /// <summary>
@@ -24,10 +28,6 @@ public partial class CloneNodeWindow : Window
     /// <summary>The folder the clone will be placed into, as path segments from the root. Empty means top level.</summary>
     public IReadOnlyList<string> FolderPathSegments { get; private set; } = Array.Empty<string>();
 
-    /// <summary>
-    /// Dialog that asks for a name and target folder for a copy of an entry. It only collects
-    /// DisplayName and FolderPathSegments; the caller does the cloning when DialogResult is true.
-    /// </summary>
     public CloneNodeWindow(ActionNode source, IEnumerable<ActionNode> rootNodes, LoggingService log)
     {
         InitializeComponent();

@@ -6,17 +6,17 @@ using System.Linq;
 using System.Windows;
 using ConsoleMenu.Models;
 using ConsoleMenu.Services;
-using WpfFolderBrowserDialog = System.Windows.Forms.FolderBrowserDialog;
-using WpfFolderBrowserResult = System.Windows.Forms.DialogResult;
+using WinFormsFolderBrowserDialog = System.Windows.Forms.FolderBrowserDialog;
+using WinFormsDialogResult = System.Windows.Forms.DialogResult;
 
 namespace ConsoleMenu.Views;
 
+/// <summary>
+/// Dialog that names a package and chooses deployment folders before exporting the source
+/// folder's menus. The source folder is always the first target and cannot be removed.
+/// </summary>
 public partial class ExportWindow : Window
 {
-    /// <summary>
-    /// Dialog that names a package and chooses deployment folders before exporting the source
-    /// folder's menus. The source folder is always the first target and cannot be removed.
-    /// </summary>
     private readonly ExportService              _export;
     private readonly LoggingService             _log;
     private readonly string                     _sourceFolder;
@@ -79,13 +79,13 @@ public partial class ExportWindow : Window
 
     private void AddFolder_Click(object sender, RoutedEventArgs e)
     {
-        using WpfFolderBrowserDialog dialog = new()
+        using WinFormsFolderBrowserDialog dialog = new()
         {
             Description       = "Select a folder this package can be deployed to",
             UseDescriptionForTitle = true,
         };
 
-        if (dialog.ShowDialog() != WpfFolderBrowserResult.OK) { return; }
+        if (dialog.ShowDialog() != WinFormsDialogResult.OK) { return; }
 
         // Removes a trailing separator so "C:\Deploy\" and "C:\Deploy" are treated as the same
         // folder in the duplicate check; a drive root keeps its own, or "C:" would mean that
