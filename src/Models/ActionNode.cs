@@ -567,12 +567,10 @@ public sealed class ActionNode : INotifyPropertyChanged
     {
         get
         {
-            string label = !string.IsNullOrWhiteSpace(DisplayName) ? DisplayName
+            return !string.IsNullOrWhiteSpace(DisplayName) ? DisplayName
                 : !string.IsNullOrWhiteSpace(Class) ? Class
                 : IsRoot && FilePath is not null ? Path.GetFileNameWithoutExtension(FilePath)
                 : "(unnamed)";
-
-            return label;
         }
     }
 

@@ -4,7 +4,7 @@ namespace ConsoleMenu.Models;
 
 /// <summary>
 /// The JSON block that console menu items store inside their encoded Description - see
-/// <see cref="Services.DescriptionDecoder"/> for how these are recognized.
+/// <see cref="DescriptionDecoder"/> for how these are recognized.
 /// </summary>
 public sealed class DecodedDescription
 {

@@ -62,7 +62,7 @@ public sealed class ActionXmlService
         // files without it sort after ordered ones, keeping alphabetical order.
         var sorted = result
             .Select((n, idx) => new { n, idx })
-            .OrderBy(t => t.n.Element.Attribute("ConsoleMenuOrder") is null ? int.MaxValue : t.n.SortOrder)
+            .OrderBy(t => t.n.Element.Attribute(ActionNode.OrderAttributeName) is null ? int.MaxValue : t.n.SortOrder)
             .ThenBy(t => t.idx)
             .Select(t => t.n)
             .ToList();
@@ -70,7 +70,7 @@ public sealed class ActionXmlService
         // Renumber 0..n so files that never had the attribute get a deterministic starting order
         // (reordering one of them then can't tie with the others).
         for (int i = 0; i < sorted.Count; i++)
-            sorted[i].Element.SetAttributeValue("ConsoleMenuOrder", i);
+            sorted[i].Element.SetAttributeValue(ActionNode.OrderAttributeName, i);
 
         foreach (var n in sorted) n.ClearDirty(); // initial normalization isn't an edit
         return sorted;

@@ -617,7 +617,7 @@ namespace ConsoleMenu.Services
                     Brushes.White,
                     1.0);
 
-                ctx.DrawText(text, new Point((16 - text.Width) / 2, (16 - text.Height) / 2));
+                ctx.DrawText(text, new Point((PreferredIconSize - text.Width) / 2, (PreferredIconSize - text.Height) / 2));
             }
 
             var bitmap = new RenderTargetBitmap(PreferredIconSize, PreferredIconSize, 96, 96, PixelFormats.Pbgra32);

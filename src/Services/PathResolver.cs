@@ -88,7 +88,7 @@ public static class PathResolver
                 string full = Path.GetFullPath(path);
                 // The comparison ignores case because Windows paths are case-insensitive, so the
                 // same folder is added only once and keeps its first, highest-precedence position.
-                if ((!paths.Contains(full, StringComparer.OrdinalIgnoreCase)))
+                if (!paths.Contains(full, StringComparer.OrdinalIgnoreCase))
                 {
                     paths.Add(full);
                 }

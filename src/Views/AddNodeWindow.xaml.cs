@@ -77,14 +77,14 @@ public partial class AddNodeWindow : Window
         bool isAction = TypeAction.IsChecked == true;
         bool isSeparator = TypeSeparator.IsChecked == true;
 
-        System.Windows.Visibility actionVisibility = isAction ? Visibility.Visible : Visibility.Collapsed;
+        Visibility actionVisibility = isAction ? Visibility.Visible : Visibility.Collapsed;
         ExeLabel.Visibility = actionVisibility;
         ExecutableBox.Visibility = actionVisibility;
         BrowseExeButton.Visibility = actionVisibility;
         ParamsLabel.Visibility = actionVisibility;
         ParametersBox.Visibility = actionVisibility;
 
-        System.Windows.Visibility iconVisibility = isSeparator ? Visibility.Collapsed : Visibility.Visible;
+        Visibility iconVisibility = isSeparator ? Visibility.Collapsed : Visibility.Visible;
         IconLabel.Visibility = iconVisibility;
         IconBox.Visibility = iconVisibility;
         BrowseIconButton.Visibility = iconVisibility;
